@@ -395,7 +395,7 @@ public sealed class Plugin:BaseUnityPlugin{
 		Fault="";discoverAt=0;
 		Status=L.Capture(()=>L.T("Prüfung wird wiederholt. Bereits abgearbeitete Vergaben bleiben abgeschlossen."));
 	}
-	void OnDestroy(){historyLink?.Dispose();Page?.Dispose();harmony.UnpatchSelf();if(Instance==this)Instance=null;}
+	void OnDestroy(){historyLink?.Dispose();Page?.Dispose();harmony.UnpatchAll(Id);if(Instance==this)Instance=null;}
 
 	internal ConfigEntry<bool> HistoryToasts;
 	ShareLink historyLink;
