@@ -147,10 +147,12 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                this.value = Description.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
+                Set(value);
                 if (File.SaveOnConfigSet) File.Save();
             }
         }
+
+        internal void Set(T value) => this.value = Description.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
@@ -192,11 +194,8 @@ namespace BepInEx.Configuration
                 catch (Exception exception) when (exception is FormatException or ArgumentException or OverflowException or InvalidCastException) { }
             }
             entries[(section, key)] = entry;
-            bool save = SaveOnConfigSet;
-            SaveOnConfigSet = false;
-            entry.Value = value;
-            SaveOnConfigSet = save;
-            if (save) Save();
+            entry.Set(value);
+            if (SaveOnConfigSet) Save();
             return entry;
         }
 
