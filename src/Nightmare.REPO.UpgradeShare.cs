@@ -72,7 +72,7 @@ public sealed class Plugin:BaseUnityPlugin{
 		var type=AccessTools.TypeByName("REPOLib.Modules.PlayerUpgrade");if(type==null)return;
 		var method=AccessTools.Method(type,"ApplyUpgrade",[typeof(string),typeof(int)]);if(method==null)return;
 		harmony.Patch(method,new HarmonyMethod(typeof(Plugin),nameof(BeforeRepo)),new HarmonyMethod(typeof(Plugin),nameof(AfterRepo)));
-		harmony.Patch(AccessTools.Method(type,"SetLevel",[typeof(string),typeof(int)]),new HarmonyMethod(typeof(Plugin),nameof(BeforeRepo)),new HarmonyMethod(typeof(Plugin),nameof(AfterRepo)));
+		var set=AccessTools.Method(type,"SetLevel",[typeof(string),typeof(int)]);if(set!=null)harmony.Patch(set,new HarmonyMethod(typeof(Plugin),nameof(BeforeRepo)),new HarmonyMethod(typeof(Plugin),nameof(AfterRepo)));
 		repoPatched=true;
 	}
 	static void BeforeRepo(object __instance,string __0,out int __state)
