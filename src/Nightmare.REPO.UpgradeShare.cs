@@ -92,8 +92,8 @@ public sealed class Plugin:BaseUnityPlugin{
 	static void BeforeItem(ItemUpgrade __instance,out Consumption __state)
 	{
 		__state=null;var p=Instance;if(p==null||!p.initialized||p.granting||!GameBridge.Ready||p.Fault.Length>0||GameBridge.Read(__instance,"upgradeDone") is true||!__instance.isPlayerUpgrade)return;
-		try{var t=__instance.GetComponent<ItemToggle>();if(!(bool)t||!t.toggleState||p.consumed.Contains(__instance.GetInstanceID()))return;
-			var avatar=SemiFunc.PlayerAvatarGetFromPhotonID((int)(GameBridge.Read(t,"playerTogglePhotonID")??-1));if(!(bool)avatar)return;
+		try{var t=__instance.GetComponent<ItemToggle>();if(!t||!t.toggleState||p.consumed.Contains(__instance.GetInstanceID()))return;
+			var avatar=SemiFunc.PlayerAvatarGetFromPhotonID((int)(GameBridge.Read(t,"playerTogglePhotonID")??-1));if(!avatar)return;
 			var player=SemiFunc.PlayerGetSteamID(avatar);var state=new Consumption(){Player=player,ObjectId=__instance.GetInstanceID(),Time=Time.unscaledTime};
 			var repo=AccessTools.TypeByName("REPOLib.Modules.REPOLibItemUpgrade");if(repo!=null){var c=__instance.GetComponent(repo);if(c!=null)state.RepoKey="playerUpgrade"+AccessTools.Property(repo,"UpgradeId").GetValue(c);}
 			if(state.RepoKey.Length==0)state.RepoKey=GameBridge.ItemKey(__instance,p.Types.Values);
@@ -428,7 +428,7 @@ public sealed class Plugin:BaseUnityPlugin{
 		{
 			if(!Ledger.HasOrigin(t.Key,player)||!Normal(t,player,out var current,out _))continue;
 			var rules=Rules[t.Key].Read();bool share=canShare&&rules.Enabled&&t.Problem.Length==0;
-			string note=(share?"Teilen an":"Teilen pausiert/aus")+" · Garantie bis "+rules.Guaranteed+" · Maximum "+(rules.Maximum==0?"unbegrenzt":""+rules.Maximum)+" · "+((int)rules.Mode==0?"Start "+rules.Start+" %, −"+rules.Drop+" Prozentpunkte/Stufe, mindestens "+rules.Minimum+" %":"Bereiche "+rules.Bands)+" · Late Join "+rules.Join;
+			string note=(share?"Teilen an":"Teilen pausiert/aus")+" · Garantie bis "+rules.Guaranteed+" · Maximum "+(rules.Maximum==0?"unbegrenzt":""+rules.Maximum)+" · "+(rules.Mode==ChanceMode.Linear?"Start "+rules.Start+" %, −"+rules.Drop+" Prozentpunkte/Stufe, mindestens "+rules.Minimum+" %":"Bereiche "+rules.Bands)+" · Late Join "+rules.Join;
 			if(t.Problem.Length>0)note+=" · "+t.Problem;
 			rows.Add(new(t.Key,t.Name,Ledger.Get(t.Key,player,"initial"),Ledger.Get(t.Key,player,"collected"),Ledger.Get(t.Key,player,"shared"),Ledger.Get(t.Key,player,"late"),Ledger.Get(t.Key,player,"offset"),Ledger.Get(t.Key,player,"offsetKnown")==1,t.Count(player),share?rules.Chance(current)*100:0,note));
 		}
