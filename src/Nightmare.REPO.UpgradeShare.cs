@@ -274,9 +274,9 @@ public sealed class Plugin:BaseUnityPlugin{
 			}
 			// While the other sharing plugin is loaded, nothing is shared, but uses are still
 			// counted.
-			bool shared=BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("Vippy.SharedUpgradesPlus");
-			bool canShare=Active.Value&&!shared;
-			Status=shared?L.Capture(()=>L.T("SharedUpgradesPlus ist noch geladen. NM-Verteilung pausiert; alten Sharing-Mod entfernen."))
+			bool sharedUpgradesPlus=BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("Vippy.SharedUpgradesPlus");
+			bool canShare=Active.Value&&!sharedUpgradesPlus;
+			Status=sharedUpgradesPlus?L.Capture(()=>L.T("SharedUpgradesPlus ist noch geladen. NM-Verteilung pausiert; alten Sharing-Mod entfernen."))
 				:L.Capture(()=>Active.Value?L.T("Host aktiv · ")+Types.Count+L.T(" Upgrade-Typen erkannt. ")+(CoreServices.HasOffsetProvider?L.T("Host-Tools verbunden."):L.T("Ohne Host-Tools; gespeicherte bekannte Offsets bleiben geschützt."))
 				:L.T("Verteilung aus; Käufe werden weiter gezählt."));
 			foreach(var type in Types.Values)foreach(var id in players.Keys)if(joinReadiness.Settled(id,Time.unscaledTime)&&Normal(type,id,out var currentBase,out _))Ledger.BeginOrigin(type.Key,id,currentBase);

@@ -36,7 +36,7 @@ namespace Nightmare.REPO.UpgradeShare
                     throw new InvalidDataException(L.T("Ungültige alte Offset-Datei."));
                 string hash;
                 using (SHA256 sha = SHA256.Create())
-                using (FileStream save0 = File.OpenRead(data)) hash = Hex(sha.ComputeHash(save0));
+                using (FileStream saveFile = File.OpenRead(data)) hash = Hex(sha.ComputeHash(saveFile));
                 // Only a revision recorded for the exact current bytes of the save file applies.
                 // If several match, the last one wins. If none match, the list is empty.
                 entries = document.Revisions.LastOrDefault(r => r.SaveSha256 == hash)?.Stats ?? new List<Entry>();

@@ -203,8 +203,8 @@ namespace Nightmare.REPO.UpgradeShare
                     try { current = plugin.Rules[selected].Read(); } catch { }
                     foreach (KeyValuePair<string, PlayerAvatar> pair in GameBridge.Players())
                     {
-                        int normal; bool reliable;
-                        bool known = plugin.Normal(currentType, pair.Key, out normal, out reliable);
+                        int normal; bool personal;
+                        bool known = plugin.Normal(currentType, pair.Key, out normal, out personal);
                         // Chance is a fraction: 0.125 is shown as "12.5 %", and 0.35 as "35 %".
                         string state = known && current != null
                             ? normal + " + (" + plugin.Ledger.Get(selected, pair.Key, "offset") + ") = " + currentType.Count(pair.Key) + " · " + (current.Chance(normal) * 100).ToString("0.#") + " %"
